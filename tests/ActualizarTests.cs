@@ -23,7 +23,6 @@ namespace Actualizar.Tests
         {
             string salida = Path.Combine(raizRepo, "src/bin/Debug/net48");
             Directory.CreateDirectory(App);
-            Directory.CreateDirectory(Origen);
             foreach (string archivo in Directory.GetFiles(salida))
                 File.Copy(archivo, Path.Combine(App, Path.GetFileName(archivo)));
         }
