@@ -188,7 +188,7 @@ namespace ActualizarCALMELIN
                     #region Copiar temporales
 
                     UpdateStatus("Copiando archivos...");
-                    foreach (string file in Directory.GetFiles(rutas.RutaOrigen).Where(s=> s.EndsWith(".dll") || s.EndsWith(".exe") || s.EndsWith(".ocx")))
+                    foreach (string file in Directory.GetFiles(rutas.RutaOrigen).Where(s=> s.ToLower().EndsWith(".dll") || s.ToLower().EndsWith(".exe") || s.ToLower().EndsWith(".ocx")))
                     {
                         bool actualizar = false;
                         string rutaCompleta = (Path.GetExtension(file).ToLower() != ".exe") ? rutas.RutaDestino : this.directorio;
@@ -227,7 +227,7 @@ namespace ActualizarCALMELIN
                     progressInfo = progress;
                     clsInfo = true;
                     UpdateStatus("Registrando componentes...");
-                    foreach (string file in Directory.GetFiles(rutas.RutaTemporal).Where(s => s.EndsWith(".dll") || s.EndsWith(".exe") || s.EndsWith(".ocx")))
+                    foreach (string file in Directory.GetFiles(rutas.RutaTemporal).Where(s => s.ToLower().EndsWith(".dll") || s.ToLower().EndsWith(".exe") || s.ToLower().EndsWith(".ocx")))
                     {
                         count++;
                         string source;

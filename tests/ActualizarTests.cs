@@ -70,12 +70,14 @@ namespace Actualizar.Tests
             Escribir(Path.Combine(Origen, "igual.exe"), "MZ nuevo", hoy.AddHours(-1));
             Escribir(Path.Combine(App, "igual.exe"), "MZ viejo", hoy);
             Escribir(Path.Combine(Origen, "nota.txt"), "texto", hoy);
+            Escribir(Path.Combine(Origen, "MAYUS.EXE"), "MZ mayus", hoy);
 
             Assert.True(Correr($"[RUTSERAPL]\n{Origen}\n"));
 
             Assert.Equal("MZ nuevo", File.ReadAllText(Path.Combine(App, "nuevo.exe")));
             Assert.Equal("MZ viejo", File.ReadAllText(Path.Combine(App, "igual.exe")));
             Assert.False(File.Exists(Path.Combine(App, "nota.txt")));
+            Assert.Equal("MZ mayus", File.ReadAllText(Path.Combine(App, "MAYUS.EXE")));
         }
 
         [Fact]
