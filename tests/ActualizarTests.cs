@@ -98,7 +98,7 @@ namespace Actualizar.Tests
         }
 
         [Fact]
-        public async Task DescargaInstalaElZip()
+        public void DescargaInstalaElZip()
         {
             var zip = new MemoryStream();
             using (var archivo = new ZipArchive(zip, ZipArchiveMode.Create, true))
@@ -121,7 +121,7 @@ namespace Actualizar.Tests
             });
 
             Assert.True(Correr($"[RUTWEBAPL]\nhttp://127.0.0.1:{puerto}/dlls.zip\n"));
-            await servir;
+            Assert.True(servir.Wait(5000));
 
             Assert.Equal("MZ dlls/Dlls-Net/c.dll", File.ReadAllText(Path.Combine(App, "Net", "c.dll")));
             Assert.Equal("MZ dlls/Dlls/d.exe", File.ReadAllText(Path.Combine(App, "d.exe")));
