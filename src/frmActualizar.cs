@@ -230,44 +230,44 @@ namespace ActualizarCALMELIN
                     foreach (string file in Directory.GetFiles(rutas.RutaTemporal).Where(s => s.ToLower().EndsWith(".dll") || s.ToLower().EndsWith(".exe") || s.ToLower().EndsWith(".ocx")))
                     {
                         count++;
-                        string source;
+                        string destino;
                         if (Path.GetExtension(file).ToLower() == ".dll" || Path.GetExtension(file).ToLower() == ".ocx")
                         {
                             // desintalar
-                            string s = string.Empty;
-                            source = Path.Combine(rutas.RutaDestino, Path.GetFileName(file));
+                            string respuesta = string.Empty;
+                            destino = Path.Combine(rutas.RutaDestino, Path.GetFileName(file));
 
                             if (!Directory.Exists(rutas.RutaDestino))
                                 Directory.CreateDirectory(rutas.RutaDestino);
 
-                            SendMessage("Registrando el componente " + Path.GetFileName(source));
-                            if (File.Exists(source))
+                            SendMessage("Registrando el componente " + Path.GetFileName(destino));
+                            if (File.Exists(destino))
                             {
-                                if (!RegistrarDll(rutas.Net, true, source, out s))
-                                    throw new Exception("No se pudo desinstalar el componente " + source);
+                                if (!RegistrarDll(rutas.Net, true, destino, out respuesta))
+                                    throw new Exception("No se pudo desinstalar el componente " + destino);
                                 // eliminar
-                                EliminarArchivo(source);
+                                EliminarArchivo(destino);
                             }
                             // copia archivo nuevo
-                            CopiarArchivo(file, source);
+                            CopiarArchivo(file, destino);
                             // instala
-                            if (!RegistrarDll(rutas.Net, false, source, out s))
-                                throw new Exception("No se pudo registrar el componente " + source);
+                            if (!RegistrarDll(rutas.Net, false, destino, out respuesta))
+                                throw new Exception("No se pudo registrar el componente " + destino);
 
                         }
                         // copia a home de eje
                         else
                         {
-                            source = Path.Combine(this.directorio, Path.GetFileName(file));
+                            destino = Path.Combine(this.directorio, Path.GetFileName(file));
 
                             // eliminar
-                            if (File.Exists(source))
-                                EliminarArchivo(source);
+                            if (File.Exists(destino))
+                                EliminarArchivo(destino);
 
                             // copia 
-                            CopiarArchivo(file, source);
+                            CopiarArchivo(file, destino);
                         }
-                        SendMessage("Se registró correctamente el componente en " + source);
+                        SendMessage("Se registró correctamente el componente en " + destino);
                         bgWorker.ReportProgress(count);
                     }
 
