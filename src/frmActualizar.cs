@@ -24,7 +24,7 @@ namespace ActualizarCALMELIN
 
         private List<Rutas> lstRutas = new List<Rutas>();
         private string urlDLL = string.Empty;
-        private string resultado;
+        private string directorioDescarga;
 
         private int progressInfo;
         private string directorio = string.Empty, directorioSistema = string.Empty, directorioWindows = string.Empty, directorioInicio = string.Empty;
@@ -33,7 +33,7 @@ namespace ActualizarCALMELIN
         private bool clsInfo = true;
         private bool error = false;
         private string ejecutable;
-        private int c = 0;
+        private int segundos = 0;
 
         #endregion
 
@@ -51,7 +51,7 @@ namespace ActualizarCALMELIN
             directorioInicio = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
             directorioSistema = Environment.GetFolderPath(Environment.SpecialFolder.SystemX86);
             directorioWindows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
-            resultado = directorioInicio + @"\CALMELIN_DLLS";
+            directorioDescarga = directorioInicio + @"\CALMELIN_DLLS";
 
             if (!File.Exists(directorioInicio + @"\Aplicativo.ini"))
             {
@@ -126,9 +126,9 @@ namespace ActualizarCALMELIN
         {
             string rutaOrigen = directorioInicio;
 
-            if (Directory.Exists(resultado))
-                Directory.Delete(resultado, true);
-            Directory.CreateDirectory(resultado);
+            if (Directory.Exists(directorioDescarga))
+                Directory.Delete(directorioDescarga, true);
+            Directory.CreateDirectory(directorioDescarga);
 
             if (!string.IsNullOrWhiteSpace(urlDLL))
             {
@@ -143,10 +143,10 @@ namespace ActualizarCALMELIN
 
                 SendMessage($"Descomprimiendo el archivo {rutaOrigen}");
 
-                ZipFile.ExtractToDirectory(rutaOrigen, resultado);
+                ZipFile.ExtractToDirectory(rutaOrigen, directorioDescarga);
                 lstRutas.Clear();
-                AgregarRuta(resultado + @"\dlls\Dlls", false);
-                AgregarRuta(resultado + @"\dlls\Dlls-Net", true);
+                AgregarRuta(directorioDescarga + @"\dlls\Dlls", false);
+                AgregarRuta(directorioDescarga + @"\dlls\Dlls-Net", true);
             }
             return true;
         }
@@ -409,11 +409,11 @@ namespace ActualizarCALMELIN
 
         private void tmrCerrar_Tick(object sender, EventArgs e)
         {
-            c++;
+            segundos++;
 
-            UpdateStatus("Proceso terminado. Cerrando ventana en [" + ((6 - c)).ToString() + "] segundos");
+            UpdateStatus("Proceso terminado. Cerrando ventana en [" + (6 - segundos).ToString() + "] segundos");
 
-            if (c <= 5) return;
+            if (segundos <= 5) return;
 
             tmrCerrar.Enabled = false;
             Application.Exit();
