@@ -315,7 +315,7 @@ namespace ActualizarCALMELIN
                 process.StartInfo = new ProcessStartInfo
                 {
                     WindowStyle = ProcessWindowStyle.Hidden,
-                    FileName = @fileName,
+                    FileName = fileName,
                     Arguments = arguments,
                     UseShellExecute = false,
                     RedirectStandardError = true,
@@ -326,10 +326,9 @@ namespace ActualizarCALMELIN
 
                 process.WaitForExit();
 
-                int resultado = process.ExitCode;
                 respuesta = process.StandardOutput.ReadToEnd();
 
-                return resultado == 0;
+                return process.ExitCode == 0;
             }
 
         }
